@@ -129,6 +129,7 @@ namespace RMGSync
             cs = new CalendarService(new BaseClientService.Initializer()
             {
                 HttpClientInitializer = credential,
+                BaseUri = Properties.Settings.Default.CalendarApiUri,
                 ApplicationName = string.Format("RalletorSoftware-{0}-v{1}", "Remind-Me Sync to Google", 2),
             });
 

@@ -12,5 +12,14 @@ namespace RMGSync.Properties {
                 return defaultInstance;
             }
         }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("https://www.googleapis.com/calendar/v3/")]
+        public string CalendarApiUri {
+            get {
+                return ((string)(this["CalendarApiUri"]));
+            }
+        }
     }
 }
