@@ -44,7 +44,16 @@ namespace RMGSync
                 return;
             }
             m_worker = new SyncWorker();
-            Thread syncThread = new Thread(m_worker.StartSync);
+            Thread syncThread = new Thread(() =>
+            {
+                m_worker.StartSync();
+                // Mono's timer does not tick for a window that was never shown, so a hidden run
+                // posts the timer's last look itself.
+                if (m_automated)
+                {
+                    BeginInvoke(new EventHandler(timerUpdate_Tick), this, EventArgs.Empty);
+                }
+            });
             syncThread.IsBackground = true;
             syncThread.Start();
             timerUpdate.Start();
