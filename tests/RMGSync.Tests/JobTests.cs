@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Xunit;
 
 namespace RMGSync.Tests
@@ -112,6 +113,69 @@ namespace RMGSync.Tests
                 Assert.Equal(new[] { "A", "A", "B", "C" }, s.HostTitles());
                 Assert.Equal(new[] { "A", "A", "B", "C" }, s.EventTitles());
                 Assert.Equal(4, File.ReadAllLines(Path.Combine(s.DataDir, "IDMap.txt")).Count(l => l.Contains("\t")));
+            }
+        }
+    
+        [Fact]
+        public void NextTwoWaySyncCarriesEachSidesChanges()
+        {
+            using (var s = new Stand())
+            {
+                s.Host("add", "--title", "A", "--start", "20261220T0930", "--end", "20261220T1030");
+                s.Host("add", "--title", "B", "--start", "20261221T0930", "--end", "20261221T1030");
+                string c = (string)s.AddEvent(Stand.Timed("C", "2026-12-22T08:00:00Z", "2026-12-22T09:00:00Z"))["id"];
+                Assert.Equal(1, s.Sync(null, "--type", "0"));
+                Thread.Sleep(2500);
+                s.Host("change", "2", "--title", "B changed");
+                s.Api("DELETE", "calendars/primary/events/" + c);
+                s.AddEvent(Stand.Timed("D", "2026-12-23T08:00:00Z", "2026-12-23T09:00:00Z"));
+                Assert.Equal(1, s.Sync(null, "--type", "0", "--log", "1"));
+                Assert.Equal(new[] { "A", "B changed", "D" }, s.HostTitles());
+                Assert.Equal(new[] { "A", "B changed", "D" }, s.EventTitles());
+                Assert.DoesNotContain("Reverting", s.Log);
+            }
+        }
+
+        [Fact]
+        public void GoneHistoryFallsBackToAFullTwoWaySync()
+        {
+            using (var s = new Stand())
+            {
+                s.Host("add", "--title", "A", "--start", "20261220T0930", "--end", "20261220T1030");
+                Assert.Equal(1, s.Sync(null, "--type", "0"));
+                Thread.Sleep(2500);
+                s.StartCalendar();
+                s.AddEvent(Stand.Timed("E", "2026-12-23T08:00:00Z", "2026-12-23T09:00:00Z"));
+                Assert.Equal(1, s.Sync(null, "--type", "0"));
+                Assert.Contains("Reverting to an initial full 2 way sync", s.Log);
+                Assert.Equal(new[] { "A", "E" }, s.EventTitles());
+                Assert.Equal(new[] { "A", "E" }, s.HostTitles());
+                Assert.Equal(2, File.ReadAllLines(Path.Combine(s.DataDir, "IDMap.txt")).Count(l => l.Contains("\t")));
+            }
+        }
+
+        [Fact]
+        public void CancelEndsTheSyncWithMinusOne()
+        {
+            using (var s = new Stand())
+            {
+                var reminders = Enumerable.Range(1, 300).Select(i => new { Id = i, Title = "R" + i, Start = "20261220T0930", End = "20261220T1030", Timed = true, Minutes = -1 });
+                File.WriteAllText(Path.Combine(s.Home, ".config/Remind-Me/Reminders.json"), Newtonsoft.Json.JsonConvert.SerializeObject(reminders));
+                Assert.Equal(-1, s.Sync(() => { Thread.Sleep(500); Stand.Xdotool("key Escape"); }, "--type", "1"));
+                Assert.Contains("User cancelled sync", s.Log);
+                Assert.True(s.Events().Length < 300);
+            }
+        }
+
+        [Fact]
+        public void AutomatedRunStaysHidden()
+        {
+            using (var s = new Stand())
+            {
+                s.Host("add", "--title", "A", "--start", "20261220T0930", "--end", "20261220T1030");
+                Assert.Equal(1, s.Sync(null, "--type", "0", "--auto"));
+                Assert.Equal(0, s.Shown);
+                Assert.Equal(new[] { "A" }, s.EventTitles());
             }
         }
     }
