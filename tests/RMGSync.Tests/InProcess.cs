@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 
 namespace RMGSync.Tests
@@ -38,7 +39,10 @@ namespace RMGSync.Tests
         {
             try
             {
-                return target.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(target, args);
+                return target.GetType().GetMethods(BindingFlags.Instance | BindingFlags.NonPublic).First(m => m.Name == name &&
+                    m.GetParameters().Length == args.Length && m.GetParameters().All(p => args[p.Position] == null ?
+                        Nullable.GetUnderlyingType(p.ParameterType) != null || !p.ParameterType.IsValueType :
+                        (p.ParameterType.IsByRef ? p.ParameterType.GetElementType() : p.ParameterType) == args[p.Position].GetType())).Invoke(target, args);
             }
             catch (TargetInvocationException e)
             {
