@@ -43,7 +43,7 @@ namespace RMGSync.Tests
         /// <summary>Starts the calendar stand-in anew, with an empty calendar.</summary>
         public void StartCalendar()
         {
-            if (calendar != null && !calendar.HasExited) { calendar.Kill(); calendar.WaitForExit(); }
+            StopCalendar();
             calendar = Process.Start(Info("dotnet", Path.Combine(Root, "stubs/CalendarApi/bin/Debug/net10.0/CalendarApi.dll"), Port.ToString()));
             for (int i = 0; i < 100; i++)
             {
@@ -52,10 +52,15 @@ namespace RMGSync.Tests
             }
         }
 
+        public void StopCalendar()
+        {
+            if (calendar != null && !calendar.HasExited) calendar.Kill();
+            calendar?.WaitForExit();
+        }
+
         public void Dispose()
         {
-            if (!calendar.HasExited) calendar.Kill();
-            calendar.WaitForExit();
+            StopCalendar();
             Directory.Delete(Home, true);
         }
 

@@ -1,4 +1,7 @@
+using System;
 using System.IO;
+using System.Net;
+using System.Text;
 using System.Linq;
 using System.Threading;
 using Newtonsoft.Json.Linq;
@@ -65,6 +68,40 @@ namespace RMGSync.Tests
                 Assert.Contains("Skipping adding an exception because the parent doesn't exist.  Parent's Google ID: " + series, s.Log);
                 Assert.Equal(new[] { "Series" }, s.HostTitles());
                 Assert.DoesNotContain("EXCEPTION", s.Host("list"));
+            }
+        }
+    
+        [Fact]
+        public void DuplicateGoogleEntriesFoldIntoTheLiveOne()
+        {
+            using (var s = new Stand())
+            {
+                s.Host("add", "--title", "A", "--start", "20261220T0930", "--end", "20261220T1030");
+                Assert.Equal(1, s.Sync(null, "--type", "0"));
+                string id = (string)s.Events()[0]["id"];
+                s.StopCalendar();
+                // A calendar that lists an old deleted copy of the event beside its changed version.
+                string updated = DateTime.UtcNow.AddMinutes(1).ToString("yyyy-MM-dd'T'HH:mm:ss'Z'");
+                var items = new JArray(new JObject { ["id"] = id, ["status"] = "cancelled", ["updated"] = updated },
+                    new JObject { ["id"] = id, ["status"] = "confirmed", ["summary"] = "A changed", ["updated"] = updated,
+                        ["start"] = new JObject { ["dateTime"] = "2026-12-20T09:30:00Z" }, ["end"] = new JObject { ["dateTime"] = "2026-12-20T10:30:00Z" } });
+                var listener = new HttpListener();
+                listener.Prefixes.Add(string.Format("http://127.0.0.1:{0}/", s.Port));
+                listener.Start();
+                new Thread(() =>
+                {
+                    while (listener.IsListening)
+                    {
+                        var context = listener.GetContext();
+                        string answer = context.Request.Url.AbsolutePath.EndsWith("/events") ? new JObject { ["items"] = items }.ToString() : "{\"value\":\"Etc/GMT\"}";
+                        byte[] body = Encoding.UTF8.GetBytes(answer);
+                        context.Response.OutputStream.Write(body, 0, body.Length);
+                        context.Response.Close();
+                    }
+                }) { IsBackground = true }.Start();
+                Assert.Equal(1, s.Sync(null, "--type", "0"));
+                listener.Close();
+                Assert.Contains("ID:1\nDELETED:0\nTITLE:A changed\n", s.Host("list"));
             }
         }
     }
