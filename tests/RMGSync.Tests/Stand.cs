@@ -22,7 +22,7 @@ namespace RMGSync.Tests
         public static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../.."));
         public static readonly string Exe = Path.Combine(Root, "src/bin/Debug/net48/RMGSync.exe");
         public readonly string Home = Path.Combine(Path.GetTempPath(), "rmgsync-" + Guid.NewGuid().ToString("N"));
-        public readonly int Port;
+        public int Port { get; private set; }
         /// <summary>The most windows of the program seen on screen at once during the last run.</summary>
         public int Shown;
         private Process calendar;
@@ -30,26 +30,30 @@ namespace RMGSync.Tests
         public Stand()
         {
             Directory.CreateDirectory(DataDir);
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            Port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
             StartCalendar();
         }
 
         public string DataDir => Path.Combine(Home, ".config/Remind-Me/GSync");
         public string Log => File.ReadAllText(Path.Combine(DataDir, "GSyncLog.txt"));
 
-        /// <summary>Starts the calendar stand-in anew, with an empty calendar.</summary>
+        /// <summary>Starts the calendar stand-in anew, with an empty calendar, on a free port.</summary>
         public void StartCalendar()
         {
-            StopCalendar();
-            calendar = Process.Start(Info("dotnet", Path.Combine(Root, "stubs/CalendarApi/bin/Debug/net10.0/CalendarApi.dll"), Port.ToString()));
-            for (int i = 0; i < 100; i++)
+            for (int attempt = 0; attempt < 3; attempt++)
             {
-                try { Api("GET", "users/me/settings/timezone"); return; }
-                catch (WebException) { Thread.Sleep(100); }
+                StopCalendar();
+                var listener = new TcpListener(IPAddress.Loopback, 0);
+                listener.Start();
+                Port = ((IPEndPoint)listener.LocalEndpoint).Port;
+                listener.Stop();
+                calendar = Process.Start(Info("dotnet", Path.Combine(Root, "stubs/CalendarApi/bin/Debug/net10.0/CalendarApi.dll"), Port.ToString()));
+                for (int i = 0; i < 100 && !calendar.HasExited; i++)
+                {
+                    try { Api("GET", "users/me/settings/timezone"); return; }
+                    catch (WebException) { Thread.Sleep(100); }
+                }
             }
+            throw new InvalidOperationException("The calendar stand-in did not start");
         }
 
         public void StopCalendar()
