@@ -25,8 +25,8 @@ namespace RMGSync
         {
             if (m_automated && value)
             {
-                // Never shown: the handle is created so the timer and Close work, and the load
-                // work runs here instead.
+                // Never shown: the handle is created so that Close works, and the load work runs
+                // here instead.
                 if (!IsHandleCreated)
                 {
                     CreateHandle();
