@@ -35,8 +35,9 @@ static class Host
 {
     const int WM_REMINDMEGETDATA = 1034;
     static readonly Encoding Cp1252;
-    static readonly string DataDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify), "Remind-Me", "GSync");
-    static string StorePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify), "Remind-Me", "Reminders.json");
+    static readonly string HostDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify), "Remind-Me");
+    static readonly string DataDir = Path.Combine(HostDir, "GSync");
+    static string StorePath = Path.Combine(HostDir, "Reminders.json");
     static List<Reminder> Reminders;
 
     static Host()
@@ -64,7 +65,7 @@ static class Host
         {
             case "add":
             case "change":
-                var r = words[0] == "add" ? new Reminder { Id = Reminders.Count == 0 ? 1 : Reminders.Max(x => x.Id) + 1 }
+                var r = words[0] == "add" ? new Reminder { Id = NextId() }
                                           : Reminders.Single(x => x.Id == int.Parse(words[1]) && !x.Deleted);
                 if (opts.ContainsKey("--title")) r.Title = Opt("--title", "");
                 if (opts.ContainsKey("--content")) r.Content = Opt("--content", "");
@@ -95,6 +96,7 @@ static class Host
         return 2;
     }
 
+    static int NextId() => Reminders.Count == 0 ? 1 : Reminders.Max(x => x.Id) + 1;
     static string Stamp(string s) => s.Length == 8 ? s + "T0000" : s;
     static Reminder Touch(Reminder r) { r.Changed = DateTime.UtcNow; if (!Reminders.Contains(r)) Reminders.Add(r); return r; }
     static void Save()
@@ -234,7 +236,7 @@ static class Host
                 }
                 else if (add || old == null)
                 {
-                    r.Id = Reminders.Count == 0 ? 1 : Reminders.Max(x => x.Id) + 1;
+                    r.Id = NextId();
                 }
                 else
                 {

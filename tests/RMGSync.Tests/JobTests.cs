@@ -76,7 +76,7 @@ namespace RMGSync.Tests
                 var cancelled = events.Single(e => (string)e["recurringEventId"] == (string)review["id"]);
                 Assert.Equal("cancelled", (string)cancelled["status"]);
                 Assert.StartsWith("2026-12-28T16:00:00", (string)cancelled["originalStartTime"]["dateTime"]);
-                Assert.Equal(3, File.ReadAllLines(Path.Combine(s.DataDir, "IDMap.txt")).Count(l => l.Contains("\t")));
+                Assert.Equal(3, s.MapPairs());
             }
         }
 
@@ -112,7 +112,7 @@ namespace RMGSync.Tests
                 Assert.Equal(1, s.Sync(null, "--type", "0"));
                 Assert.Equal(new[] { "A", "A", "B", "C" }, s.HostTitles());
                 Assert.Equal(new[] { "A", "A", "B", "C" }, s.EventTitles());
-                Assert.Equal(4, File.ReadAllLines(Path.Combine(s.DataDir, "IDMap.txt")).Count(l => l.Contains("\t")));
+                Assert.Equal(4, s.MapPairs());
             }
         }
     
@@ -150,7 +150,7 @@ namespace RMGSync.Tests
                 Assert.Contains("Reverting to an initial full 2 way sync", s.Log);
                 Assert.Equal(new[] { "A", "E" }, s.EventTitles());
                 Assert.Equal(new[] { "A", "E" }, s.HostTitles());
-                Assert.Equal(2, File.ReadAllLines(Path.Combine(s.DataDir, "IDMap.txt")).Count(l => l.Contains("\t")));
+                Assert.Equal(2, s.MapPairs());
             }
         }
 

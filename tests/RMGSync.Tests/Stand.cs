@@ -35,6 +35,7 @@ namespace RMGSync.Tests
 
         public string DataDir => Path.Combine(Home, ".config/Remind-Me/GSync");
         public string Log => File.ReadAllText(Path.Combine(DataDir, "GSyncLog.txt"));
+        public int MapPairs() => File.ReadAllLines(Path.Combine(DataDir, "IDMap.txt")).Count(l => l.Contains("\t"));
 
         /// <summary>Starts the calendar stand-in anew, with an empty calendar, on a free port.</summary>
         public void StartCalendar()
@@ -105,7 +106,6 @@ namespace RMGSync.Tests
         {
             Shown = 0;
             var p = Process.Start(psi);
-            p.OutputDataReceived += (s, e) => { };
             p.BeginOutputReadLine();
             while (!p.WaitForExit(200))
             {

@@ -45,7 +45,7 @@ namespace RMGSync.Tests
                 var expected = new[] { "E2 host", "E3 google", "E4 google", "E4 host" };
                 Assert.Equal(expected, s.HostTitles());
                 Assert.Equal(expected, s.EventTitles());
-                Assert.Equal(4, File.ReadAllLines(Path.Combine(s.DataDir, "IDMap.txt")).Count(l => l.Contains("\t")));
+                Assert.Equal(4, s.MapPairs());
             }
         }
 
