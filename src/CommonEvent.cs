@@ -193,7 +193,7 @@ namespace RMGSync
             }
             Crc32 crc32 = new Crc32();
             sReturn = String.Empty;
-            byte[] data = new System.Text.ASCIIEncoding().GetBytes(input);
+            byte[] data = new System.Text.UTF8Encoding().GetBytes(input);
             foreach (byte b in crc32.ComputeHash(data))
             {
                 sReturn += b.ToString("x2").ToLower();

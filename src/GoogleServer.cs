@@ -609,9 +609,10 @@ namespace RMGSync
                 SyncWorker.OurLogger.Log(szMessage, LogLevels.Standard);
 
                 // Get list of modified events
-               List<CommonEvent> dblist = GetModDelEvents(OCErrorTime, SyncWorker.PercentDone, null, false);
+               List<CommonEvent> dblist = GetModDelEvents(OCErrorTime, 0, null, false);
                 // The list comes from GetModDelEvents since OCErrorTime without deleted events or
-                // a mapper; that call also updates status, progress and SyncTime.
+                // a mapper and with no share of the progress; that call also updates status and
+                // SyncTime.
                 foreach(CommonEvent cev in dblist)
                 {
                     bool bFound = false;
@@ -694,9 +695,9 @@ namespace RMGSync
                 // This should only ever conceivably overflow if the application is used with multiple users
                 try
                 {
-                    // GetAllEvents also advances SyncTime and the progress bar, and DeleteEvents
-                    // applies its own six-attempt retry to each event.
-                    List<CommonEvent> Google_List = GetAllEvents(SyncWorker.PercentDone);
+                    // GetAllEvents also advances SyncTime, with no share of the progress bar, and
+                    // DeleteEvents applies its own six-attempt retry to each event.
+                    List<CommonEvent> Google_List = GetAllEvents(0);
                     DeleteEvents(Google_List);
 
                     // Don't think we need to update GSynctime directly anymore, that should always be 
@@ -1343,7 +1344,8 @@ namespace RMGSync
         /// <summary>
         /// Deletes each event by its GoogleID with the same six attempts and 30 to 150 second waits
         /// as AddEvents; after the sixth failure of either kind the user is told and the exception
-        /// is rethrown, leaving later events undeleted. An empty list returns before logging in.
+        /// is rethrown, leaving later events undeleted. An event the server answers as not found or
+        /// gone is already deleted and is not retried. An empty list returns before logging in.
         /// </summary>
         internal void DeleteEvents(List<CommonEvent> eventlist)
         {
@@ -1373,6 +1375,8 @@ namespace RMGSync
                     }
                     catch (Google.GoogleApiException gae)
                     {
+                        if (gae.HttpStatusCode == HttpStatusCode.NotFound || gae.HttpStatusCode == HttpStatusCode.Gone)
+                            break;
                         if (i < 5)
                         {
                             // Attempt index i waits (i + 1) * 30 seconds, so the fifth failure

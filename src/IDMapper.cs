@@ -231,7 +231,7 @@ namespace RMGSync
                     LogLevels.Standard);
                 
             }
-            DateTime synctimeremindme = DateTime.UtcNow;
+            DateTime synctimeremindme = lastremindme;
 
 
             synctimegoogle = synctimegoogle.AddSeconds(2.0);
@@ -298,7 +298,7 @@ namespace RMGSync
                     LogLevels.Standard);
                 
             }
-            DateTime synctimeremindme = DateTime.UtcNow;
+            DateTime synctimeremindme = lastremindme;
 
             //Round up any fractions of seconds to avoid re-syncing things that didn't get synced.
             synctimegoogle = synctimegoogle.AddSeconds(2.0);

@@ -954,8 +954,8 @@ namespace RMGSync
                 OurLogger.Log(strMessage, LogLevels.Standard);
                 OurLogger.Log(String.Format("Error Details:{0}", ex.ToString()), LogLevels.Standard);
                 // Registry.GetValue returns the supplied default of 0 when the value is absent
-                // under an existing key.
-                int autofailcount = (int)Microsoft.Win32.Registry.GetValue("HKEY_CURRENT_USER\\Software\\Ralletor Software\\Remind-Me\\CurrentVersion\\google", "autofailcount", 0);
+                // under an existing key, and null when the key itself is missing.
+                int autofailcount = (int)(Microsoft.Win32.Registry.GetValue("HKEY_CURRENT_USER\\Software\\Ralletor Software\\Remind-Me\\CurrentVersion\\google", "autofailcount", 0) ?? 0);
                 // Manual runs always show the error. Automatic runs stay silent and increment the
                 // counter until it reaches 3: counts 0, 1 and 2 quietly become 1, 2 and 3, and the
                 // next automatic failure, seeing 3, shows the box without incrementing.

@@ -47,9 +47,9 @@ static class CalendarApi
         }
     }
 
-    static JsonObject Error(int code, string message) =>
+    static JsonObject Error(int code, string message, string reason = "error") =>
         new JsonObject { ["error"] = new JsonObject { ["code"] = code, ["message"] = message,
-            ["errors"] = new JsonArray(new JsonObject { ["domain"] = "global", ["reason"] = code == 410 ? "updatedMinTooLongAgo" : "error", ["message"] = message }) } };
+            ["errors"] = new JsonArray(new JsonObject { ["domain"] = "global", ["reason"] = reason, ["message"] = message }) } };
 
     static string Rfc3339(DateTime utc) => utc.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'", CultureInfo.InvariantCulture);
     static DateTime Utc(string text) => DateTime.Parse(text, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal);
@@ -97,7 +97,7 @@ static class CalendarApi
                 if (updatedMin < StartedUtc)
                 {
                     status = 410;
-                    return Error(410, "The requested minimum modification time lies too far in the past.");
+                    return Error(410, "The requested minimum modification time lies too far in the past.", "updatedMinTooLongAgo");
                 }
                 bool showDeleted = query["showDeleted"] == "true";
                 // Cancelled instances of a live series are listed all the same, as Google does.
@@ -122,6 +122,9 @@ static class CalendarApi
                     Write(e, (string)e["id"])["status"] = "cancelled";
                 status = 204;
                 return null;
+            case "DELETE calendars/primary/events/{id}" when stored != null:
+                status = 410;
+                return Error(410, "Resource has been deleted", "deleted");
             case "GET calendars/primary/events/{id}/instances" when stored != null && stored["recurrence"] != null:
                 return Page(Instances(stored).Where(Live).ToList(), query);
         }

@@ -59,23 +59,25 @@ namespace RMGSync.Tests
             var paired = new CommonEvent { GoogleID = "g1", RemindmeID = 1, Title = "paired", Onetime = true };
             var unpaired = new CommonEvent { RemindmeID = 2, Title = "unpaired", Onetime = true };
             var google = new DateTime(2026, 12, 18, 10, 0, 0);
-            new IDMapper().StoreMap(new List<CommonEvent> { paired, unpaired }, google, true, DateTime.UtcNow);
+            var remindme = new DateTime(2026, 12, 18, 9, 0, 0);
+            new IDMapper().StoreMap(new List<CommonEvent> { paired, unpaired }, google, true, remindme);
             var mapper = new IDMapper();
             Assert.True(mapper.LoadMap());
             Assert.Equal("1", mapper.GetRemindmeIDFromGoogleID("g1"));
             Assert.Null(mapper.GetGoogleIDFromRemindmeID("2"));
             Assert.Equal(CommonEvent.CommonEvent2CRC(paired), mapper.GetCRCFromRemindmeID("1"));
             Assert.Equal(google.AddSeconds(2), mapper.GoogleLastSync);
-            Assert.InRange(mapper.RemindmeLastSync, DateTime.UtcNow.AddSeconds(-10), DateTime.UtcNow.AddSeconds(2));
+            Assert.Equal(remindme.AddSeconds(1), mapper.RemindmeLastSync);
 
             mapper.AddToMap("g2", 2, "crc2");
             mapper.UpdateMapCRC("g1", 1, "new");
             mapper.DeleteByRemindmeID(2);
             mapper.AddToMap("g3", 3, "crc3");
             mapper.DeleteByGoogleID("g3");
-            mapper.StoreMap(DateTime.Now, false, DateTime.UtcNow);
+            mapper.StoreMap(DateTime.Now, false, remindme.AddHours(1));
             Assert.Contains("Google last sync time not set", Log);
             Assert.True(mapper.LoadMap());
+            Assert.Equal(remindme.AddHours(1).AddSeconds(1), mapper.RemindmeLastSync);
             Assert.Equal("new", mapper.GetCRCFromGoogleID("g1"));
             Assert.Null(mapper.GetGoogleIDFromRemindmeID("2"));
             Assert.Null(mapper.GetGoogleIDFromRemindmeID("3"));

@@ -123,16 +123,43 @@ namespace RMGSync.Tests
             {
                 s.Host("add", "--title", "A", "--start", "20261220T0930", "--end", "20261220T1030");
                 s.Host("add", "--title", "B", "--start", "20261221T0930", "--end", "20261221T1030");
+                s.Host("add", "--title", "Café", "--start", "20261222T0930", "--end", "20261222T1030");
                 string c = (string)s.AddEvent(Stand.Timed("C", "2026-12-22T08:00:00Z", "2026-12-22T09:00:00Z"))["id"];
+                // A series with one instance changed in Google reaches the host as reminders 5 and 6.
+                string series = (string)s.AddEvent(new { summary = "Series", start = new { dateTime = "2026-12-21T16:00:00Z" }, end = new { dateTime = "2026-12-21T17:00:00Z" }, recurrence = new[] { "RRULE:FREQ=WEEKLY" } })["id"];
+                var instance = (Newtonsoft.Json.Linq.JObject)s.Api("GET", "calendars/primary/events/" + series + "/instances")["items"][1];
+                instance["summary"] = "Series moved";
+                s.Api("PUT", "calendars/primary/events/" + (string)instance["id"], instance);
                 Assert.Equal(1, s.Sync(null, "--type", "0"));
                 Thread.Sleep(2500);
                 s.Host("change", "2", "--title", "B changed");
                 s.Api("DELETE", "calendars/primary/events/" + c);
                 s.AddEvent(Stand.Timed("D", "2026-12-23T08:00:00Z", "2026-12-23T09:00:00Z"));
+                // A change of non-ASCII letters alone.
+                var cafe = s.Events().Single(e => (string)e["summary"] == "Café");
+                cafe["summary"] = "Cafè";
+                s.Api("PUT", "calendars/primary/events/" + (string)cafe["id"], cafe);
+                // Deleting the series from Google takes the changed instance with it, so that one is
+                // already gone when its own deletion follows.
+                s.Host("delete", "5");
+                s.Host("delete", "6");
                 Assert.Equal(1, s.Sync(null, "--type", "0", "--log", "1"));
-                Assert.Equal(new[] { "A", "B changed", "D" }, s.HostTitles());
-                Assert.Equal(new[] { "A", "B changed", "D" }, s.EventTitles());
+                Assert.Equal(new[] { "A", "B changed", "Cafè", "D" }, s.HostTitles());
+                Assert.Equal(new[] { "A", "B changed", "Cafè", "D" }, s.EventTitles());
                 Assert.DoesNotContain("Reverting", s.Log);
+            }
+        }
+
+        [Fact]
+        public void AChangeMadeDuringASyncIsCarriedByTheNext()
+        {
+            using (var s = new Stand())
+            {
+                s.ManyReminders(200);
+                Assert.Equal(1, s.Sync(() => { Thread.Sleep(2000); s.Host("change", "1", "--title", "R1 changed"); }, "--type", "0"));
+                Thread.Sleep(2500);
+                Assert.Equal(1, s.Sync(null, "--type", "0"));
+                Assert.Contains("R1 changed", s.EventTitles());
             }
         }
 
@@ -159,8 +186,7 @@ namespace RMGSync.Tests
         {
             using (var s = new Stand())
             {
-                var reminders = Enumerable.Range(1, 300).Select(i => new { Id = i, Title = "R" + i, Start = "20261220T0930", End = "20261220T1030", Timed = true, Minutes = -1 });
-                File.WriteAllText(Path.Combine(s.Home, ".config/Remind-Me/Reminders.json"), Newtonsoft.Json.JsonConvert.SerializeObject(reminders));
+                s.ManyReminders(300);
                 Assert.Equal(-1, s.Sync(() => { Thread.Sleep(500); Stand.Xdotool("key Escape"); }, "--type", "1"));
                 Assert.Contains("User cancelled sync", s.Log);
                 Assert.True(s.Events().Length < 300);

@@ -91,6 +91,13 @@ namespace RMGSync.Tests
             return output;
         }
 
+        /// <summary>Gives the host reminders R1 to Rcount, written straight into its store.</summary>
+        public void ManyReminders(int count)
+        {
+            var reminders = Enumerable.Range(1, count).Select(i => new { Id = i, Title = "R" + i, Start = "20261220T0930", End = "20261220T1030", Timed = true, Minutes = -1 });
+            File.WriteAllText(Path.Combine(Home, ".config/Remind-Me/Reminders.json"), Newtonsoft.Json.JsonConvert.SerializeObject(reminders));
+        }
+
         public string[] HostTitles() => Host("list").Split('\n').Where(l => l.StartsWith("TITLE:")).Select(l => l.Substring(6)).OrderBy(t => t).ToArray();
 
         /// <summary>Starts a sync with the one start command; onWindow runs once the window is up.</summary>
