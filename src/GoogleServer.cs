@@ -130,7 +130,7 @@ namespace RMGSync
             {
                 HttpClientInitializer = credential,
                 BaseUri = Properties.Settings.Default.CalendarApiUri,
-                ApplicationName = string.Format("RalletorSoftware-{0}-v{1}", "Remind-Me Sync to Google", 2),
+                ApplicationName = string.Format("RalletorSoftware-{0}-v{1}", Constants.szGSyncAppName, Constants.VERSION),
             });
 
             // Get default time zone
@@ -486,7 +486,7 @@ namespace RMGSync
                 SyncWorker.OurLogger.Log(szMessage, LogLevels.Standard);
                 // The message box blocks the sync until the user dismisses it, then the remaining
                 // exceptions and events are processed.
-                MessageBox.Show(szMessage, "Remind-Me Sync to Google");
+                MessageBox.Show(szMessage, Constants.szGSyncAppName);
             }
         }
 
@@ -566,7 +566,7 @@ namespace RMGSync
                             // cancellation path below rethrows silently.
                             string szMessage = String.Format("Unable to add event \"{0}\" to Google calendar", e.Title);
                         SyncWorker.OurLogger.Log(szMessage, LogLevels.Standard);
-                        MessageBox.Show(szMessage, "Remind-Me Sync to Google");
+                        MessageBox.Show(szMessage, Constants.szGSyncAppName);
                         throw gae;
                     }
                 }
@@ -707,7 +707,7 @@ namespace RMGSync
                 {
                     SyncWorker.OurLogger.Log("Unable to clear all Google events", LogLevels.Standard);
                     DialogResult result = MessageBox.Show("Unable to clear all Google events.  Continue anyway?",
-                                                            "Remind-Me Sync to Google",
+                                                            Constants.szGSyncAppName,
                                                             MessageBoxButtons.YesNo);
                     // Answering Yes swallows the error and returns normally with the calendar
                     // possibly not empty.
@@ -1394,7 +1394,7 @@ namespace RMGSync
                         {
                             string szMessage = String.Format("Unable to delete event \"{0}\" from Google calendar.  GAPI: {1}", e.Title, gae.Message);
                             SyncWorker.OurLogger.Log(szMessage, LogLevels.Standard);
-                            MessageBox.Show(szMessage, "Remind-Me Sync to Google");
+                            MessageBox.Show(szMessage, Constants.szGSyncAppName);
                             throw gae;
                         }
                     }
@@ -1413,7 +1413,7 @@ namespace RMGSync
                         {
                             string szMessage = String.Format("Unable to delete event \"{0}\" from Google calendar. OCE: {1}", e.Title, oce.Message);
                             SyncWorker.OurLogger.Log(szMessage, LogLevels.Standard);
-                            MessageBox.Show(szMessage, "Remind-Me Sync to Google");
+                            MessageBox.Show(szMessage, Constants.szGSyncAppName);
                             throw oce;
                         }
                     }
@@ -1468,7 +1468,7 @@ namespace RMGSync
                     // Don't think we have any choice but to give up at that point
                     string szMessage = String.Format("Unable to update event \"{0}\" on Google calendar", e.Title);
                     SyncWorker.OurLogger.Log(szMessage, LogLevels.Standard);
-                    MessageBox.Show(szMessage, "Remind-Me Sync to Google");
+                    MessageBox.Show(szMessage, Constants.szGSyncAppName);
                     throw gae;
                 }
             }

@@ -111,10 +111,10 @@ namespace RMGSync
             // Only 974 sets this flag; 973 leaves the run marked as manual.
             bool automated = false;
             //Lets see if we were started by Remind-Me
-            if ((args.Length == 1) && (Int32.TryParse(args[0], out int val) && (val == 973 || val == 974)))
+            if ((args.Length == 1) && (Int32.TryParse(args[0], out int val) && (val == Constants.REQD_PGM_ARGUMENT || val == Constants.REQD_PGM_ARGUMENT_HIDDEN)))
             {
                 startedByRmg = true;
-                if (val == 974)
+                if (val == Constants.REQD_PGM_ARGUMENT_HIDDEN)
                 {
                     automated = true;
                 }
@@ -124,7 +124,7 @@ namespace RMGSync
             // any window or sync starts.
             if (!startedByRmg)
             {
-                MessageBox.Show("Google Sync application should only be started by the Remind-Me program", "Remind-Me");
+                MessageBox.Show("Google Sync application should only be started by the Remind-Me program", Constants.szRemindMeAppName);
                 return 0;
             }
 

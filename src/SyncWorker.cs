@@ -865,7 +865,7 @@ namespace RMGSync
                 // version message rather than the format message.
                 if (TalkVersion != 3)
                 {
-                    throw new ApplicationException(String.Format("Un-supported Google sync communication version.  Make sure you have the latest version of {0} installed.", "Remind-Me Sync to Google"));
+                    throw new ApplicationException(String.Format("Un-supported Google sync communication version.  Make sure you have the latest version of {0} installed.", Constants.szGSyncAppName));
                 }
                 if (AllLines.Length != 7)
                 {
@@ -936,7 +936,7 @@ namespace RMGSync
             {
                 string strMessage = String.Format("Application Error Message: {0}\n\nError Details:{1}", ex.Message, ex.ToString());
                 OurLogger.Log(strMessage, LogLevels.Standard);
-                MessageBox.Show(strMessage, "Remind-Me Sync to Google");
+                MessageBox.Show(strMessage, Constants.szGSyncAppName);
                 RetValue = -2;
             }
             catch (Google.GoogleApiException ex)
@@ -944,7 +944,7 @@ namespace RMGSync
                 string strMessage = String.Format("Google API Error ({0}-{1}): {2}", ex.HttpStatusCode, Enum.GetName(typeof(System.Net.HttpStatusCode), ex.HttpStatusCode), ex.Message);
                 OurLogger.Log(strMessage, LogLevels.Standard);
                 OurLogger.Log(String.Format("Error Details:{0}", ex.ToString()), LogLevels.Standard);
-                MessageBox.Show(strMessage, "Remind-Me Sync to Google");
+                MessageBox.Show(strMessage, Constants.szGSyncAppName);
                 RetValue = -3;
             }
             catch (OperationCanceledException ex)
@@ -961,7 +961,7 @@ namespace RMGSync
                 // next automatic failure, seeing 3, shows the box without incrementing.
                 if ((RunType == RunTypes.RUNTYPE_MANUAL) || (autofailcount >= 3))
                 {
-                    MessageBox.Show(strMessage, "Remind-Me Sync to Google");
+                    MessageBox.Show(strMessage, Constants.szGSyncAppName);
                 }
                 else
                 {
@@ -985,7 +985,7 @@ namespace RMGSync
                     strMessage = String.Format("Unexpected exception caught\n\nError Details:{0}", ex.ToString());
                 }
                 OurLogger.Log(strMessage, LogLevels.Standard);
-                MessageBox.Show(strMessage, "Remind-Me Sync to Google");
+                MessageBox.Show(strMessage, Constants.szGSyncAppName);
                 RetValue = -5;
             }
             finally
