@@ -388,20 +388,20 @@ namespace RMGSync
 
             // The same request object is reused with a page token for later pages, keeping one
             // request per page.
-            Events apple = er.Execute();
+            Events page = er.Execute();
             bool bFound = false;
             bool bBailOut = false;
 
             while (true)
             {
                 // this all assumes the events are in time frame order
-                for (int cnt = apple.Items.Count, i = 0; i < cnt; i++)
+                for (int cnt = page.Items.Count, i = 0; i < cnt; i++)
                 {
                     // All-day targets are matched by exact equality of the date strings.
                     if (e.OriginalStartTime.Date != null)
                     {
                         // all day event 
-                        if (e.OriginalStartTime.Date == apple.Items[i].Start.Date)
+                        if (e.OriginalStartTime.Date == page.Items[i].Start.Date)
                         {
                             bFound = true;
                         }
@@ -410,7 +410,7 @@ namespace RMGSync
                             // Both strings are parsed so their order can be compared; when the
                             // target day is earlier than this instance, bBailOut is set. The rest
                             // of the page is still scanned, but no further pages are fetched.
-                            DateTime? ex_date = myDate2DateTime(apple.Items[i].Start.Date);
+                            DateTime? ex_date = myDate2DateTime(page.Items[i].Start.Date);
                             DateTime? orig_date = myDate2DateTime(e.OriginalStartTime.Date);
                             if (ex_date.HasValue && orig_date.HasValue)
                             {
@@ -423,10 +423,10 @@ namespace RMGSync
                     { 
                         // Timed targets match on the calendar date only, so an instance on the
                         // same day at a different hour counts as found.
-                        if (e.OriginalStartTime.DateTime.HasValue && apple.Items[i].Start.DateTime.HasValue)
+                        if (e.OriginalStartTime.DateTime.HasValue && page.Items[i].Start.DateTime.HasValue)
                         {
                             // timed event
-                            if (e.OriginalStartTime.DateTime.Value.Date.Equals(apple.Items[i].Start.DateTime.Value.Date))
+                            if (e.OriginalStartTime.DateTime.Value.Date.Equals(page.Items[i].Start.DateTime.Value.Date))
                                 bFound = true;
                             else
                             {
@@ -435,7 +435,7 @@ namespace RMGSync
                                 // first start.  If so, we can bail out once we reach a date
                                 // later than ours... AND avoid having to load any additional
                                 // pages of results
-                                if (e.OriginalStartTime.DateTime.Value.CompareTo(apple.Items[i].Start.DateTime.Value) < 0)
+                                if (e.OriginalStartTime.DateTime.Value.CompareTo(page.Items[i].Start.DateTime.Value) < 0)
                                     bBailOut = true;
                             }
                         }
@@ -451,7 +451,7 @@ namespace RMGSync
                     // at once, so reaching the code after the loop means no match was found.
                     if (bFound)
                     {
-                        Event myEvent = apple.Items[i];
+                        Event myEvent = page.Items[i];
                         myEvent.Status = "cancelled";
                         Event updatedEvent = cs.Events.Update(myEvent, "primary", myEvent.Id).Execute();
                         UpdateSyncTime(updatedEvent.Updated);
@@ -461,11 +461,11 @@ namespace RMGSync
 
                 // Stops on the last page or as soon as a page has shown an instance past the
                 // target.
-                if (apple.NextPageToken == null || bBailOut)
+                if (page.NextPageToken == null || bBailOut)
                     break;
                 // grab next page if not found
-                er.PageToken = apple.NextPageToken;
-                apple = er.Execute();
+                er.PageToken = page.NextPageToken;
+                page = er.Execute();
             }
 
             if (!bFound)
@@ -1043,14 +1043,14 @@ namespace RMGSync
             er.MaxResults = 2500;
             er.ShowDeleted = false;
             er.SingleEvents = false;
-            Events apple = er.Execute();
-            IList<Event> items = apple.Items;
+            Events page = er.Execute();
+            IList<Event> items = page.Items;
 
             // The list-level stamp is fed in first; the per-item stamps below can only raise it.
-            if (apple.Updated.HasValue)
+            if (page.Updated.HasValue)
             {
-                UpdateSyncTime(apple.Updated.Value);
-                SyncWorker.OurLogger.Log(String.Format("GetAll Event List Updated at: {0}", apple.Updated.Value.ToString()), LogLevels.Detailed);
+                UpdateSyncTime(page.Updated.Value);
+                SyncWorker.OurLogger.Log(String.Format("GetAll Event List Updated at: {0}", page.Updated.Value.ToString()), LogLevels.Detailed);
             }
             else
             {
@@ -1059,14 +1059,14 @@ namespace RMGSync
 
             while (true)
             {
-                foreach (Event j in items)
+                foreach (Event item in items)
                 {
                     // Update sync time, we're counting on the last event we pull in having the latest actual update time
-                    UpdateSyncTime(j.Updated);
+                    UpdateSyncTime(item.Updated);
 
-                    if (j.RecurringEventId == null)
+                    if (item.RecurringEventId == null)
                     {
-                        ConvertGoogle2Common(j, eventlist, false);
+                        ConvertGoogle2Common(item, eventlist, false);
                     }
                     else
                     {
@@ -1088,16 +1088,16 @@ namespace RMGSync
                 // page's items in its denominator.
                 total += items.Count;
 
-                if (apple.NextPageToken == null)
+                if (page.NextPageToken == null)
                     break;
 
                 // Marks that the children pass must re-read from the first page; with a single
                 // page the loop broke before clearing items, so that page is reused as it is.
                 bMultiPage = true;
-                er.PageToken = apple.NextPageToken;
+                er.PageToken = page.NextPageToken;
                 items.Clear();
-                apple = er.Execute();
-                items = apple.Items;
+                page = er.Execute();
+                items = page.Items;
             }
 
             if (bChildFound)
@@ -1108,32 +1108,32 @@ namespace RMGSync
                     // Clearing the token restarts the listing from the first page.
                     er.PageToken = null;
                     items.Clear();
-                    apple = er.Execute();
-                    items = apple.Items;
+                    page = er.Execute();
+                    items = page.Items;
                 }
 
                 while (true)
                 {
                     // Sorting out the exceptions.  This assumes the exceptions are linked to the parent
                     // that it's now listed after
-                    foreach (Event j in items)
+                    foreach (Event item in items)
                     {
 
-                        if (j.RecurringEventId != null)
+                        if (item.RecurringEventId != null)
                         {
                             // Parentless children are not allowed here, so a child whose parent is
                             // missing adds nothing unless it is confirmed.
-                            ConvertGoogle2Common(j, eventlist, false);
+                            ConvertGoogle2Common(item, eventlist, false);
                         }
                     }
 
-                    if (apple.NextPageToken == null)
+                    if (page.NextPageToken == null)
                         break;
 
-                    er.PageToken = apple.NextPageToken;
+                    er.PageToken = page.NextPageToken;
                     items.Clear();
-                    apple = er.Execute();
-                    items = apple.Items;
+                    page = er.Execute();
+                    items = page.Items;
                 }
             }
 
@@ -1175,12 +1175,12 @@ namespace RMGSync
             // UpdatedMin is the lower bound on each event's last-modified time, so only items
             // changed since then are returned.
             er.UpdatedMin = lastsynctime;
-            Events apple = null;
+            Events page = null;
             try
             {
                 // Only the first page request is guarded; errors on later pages propagate
                 // directly.
-                apple = er.Execute();
+                page = er.Execute();
             }
             catch(Google.GoogleApiException gae)
             {
@@ -1194,18 +1194,18 @@ namespace RMGSync
             }
             // Before the per-item stamps, the requested start time is fed to UpdateSyncTime, so
             // SyncTime is set and never below lastsynctime.
-            IList<Event> items = apple.Items;
+            IList<Event> items = page.Items;
 
             // This timestamp is the time for the beginning of our search (which will be, or is behind, our last full sync), not the last event it'll pull in
             // Assuming it's safe to do this (lastsynctime) - because we're (or were) in the
-            // Modonly/Delonly loop.  Otherwise, we'll set it to the apple datetime, at least so our GCCYNC can use something sensible
+            // Modonly/Delonly loop.  Otherwise, we'll set it to the page datetime, at least so our GCCYNC can use something sensible
             UpdateSyncTime(lastsynctime);
 
             // Don't think we need this, but hey
-            if (apple.Updated.HasValue)
+            if (page.Updated.HasValue)
             {
-                UpdateSyncTime(apple.Updated.Value);
-                SyncWorker.OurLogger.Log(String.Format("ModDel Event List Updated at: {0}", apple.Updated.Value.ToString()), LogLevels.Detailed);
+                UpdateSyncTime(page.Updated.Value);
+                SyncWorker.OurLogger.Log(String.Format("ModDel Event List Updated at: {0}", page.Updated.Value.ToString()), LogLevels.Detailed);
             }
             else
             {
@@ -1216,23 +1216,23 @@ namespace RMGSync
 
             while (true)
             {
-                foreach (Event j in items)
+                foreach (Event item in items)
                 {
                     // Update sync time, we're counting on the last event we pull in having the latest actual update time
-                    UpdateSyncTime(j.Updated);
+                    UpdateSyncTime(item.Updated);
 
-                    if (j.RecurringEventId == null)
+                    if (item.RecurringEventId == null)
                     {
                         // Parentless children are allowed in this listing, since a change set
                         // often lacks the unchanged series.
-                        CommonEvent temp = ConvertGoogle2Common(j, eventlist, true);
+                        CommonEvent temp = ConvertGoogle2Common(item, eventlist, true);
 
                         if (temp != null)
                         {
                             // A cancelled series makes the mapper's child ids for that series be
                             // added as deleted events, asked for by index 0, 1, 2 and onwards
                             // until the mapper returns null. With a null mapper nothing is added.
-                            if (j.Status == "cancelled" && j.Recurrence != null)
+                            if (item.Status == "cancelled" && item.Recurrence != null)
                             {
                                 // If a parent event is cancelled, all child exceptions are also cancelled
                                 // but presumably they're sitting later than the parent chronologically
@@ -1272,14 +1272,14 @@ namespace RMGSync
 
                 total += items.Count;
 
-                if (apple.NextPageToken == null)
+                if (page.NextPageToken == null)
                     break;
 
                 bMultiPage = true;
-                er.PageToken = apple.NextPageToken;
+                er.PageToken = page.NextPageToken;
                 items.Clear();
-                apple = er.Execute();
-                items = apple.Items;
+                page = er.Execute();
+                items = page.Items;
             }
 
             if (bChildFound)
@@ -1289,18 +1289,18 @@ namespace RMGSync
                 {
                     er.PageToken = null;
                     items.Clear();
-                    apple = er.Execute();
-                    items = apple.Items;
+                    page = er.Execute();
+                    items = page.Items;
                 }
 
                 while (true)
                 {
                     // Sorting out the exceptions.  This assumes the exceptions are linked to the parent
                     // that it's now listed after
-                    foreach (Event j in items)
+                    foreach (Event item in items)
                     {
 
-                        if (j.RecurringEventId != null)
+                        if (item.RecurringEventId != null)
                         {
                             // See if we already have encountered a change to the parent (likely if the child is a cancellation,
                             // as cancellation exceptions exist in both child and parent scope), and don't accidentally set the parent
@@ -1311,7 +1311,7 @@ namespace RMGSync
                             // in the list, so it is never converted twice.
                             foreach (CommonEvent cev in eventlist)
                             {
-                                if (CompareGoogleIDs(cev.GoogleID, j.Id))
+                                if (CompareGoogleIDs(cev.GoogleID, item.Id))
                                 {
                                     bFoundParent = true;
                                     break;
@@ -1322,18 +1322,18 @@ namespace RMGSync
                             {
                                 // This may attach the exception to a parent found in the list or
                                 // create an exception-only parent carrying the series id.
-                                ConvertGoogle2Common(j, eventlist, true);
+                                ConvertGoogle2Common(item, eventlist, true);
                             }
                         }
                     }
 
-                    if (apple.NextPageToken == null)
+                    if (page.NextPageToken == null)
                         break;
 
-                    er.PageToken = apple.NextPageToken;
+                    er.PageToken = page.NextPageToken;
                     items.Clear();
-                    apple = er.Execute();
-                    items = apple.Items;
+                    page = er.Execute();
+                    items = page.Items;
                 }
             }
 
