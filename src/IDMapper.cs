@@ -142,15 +142,15 @@ namespace RMGSync
                 return false;
 
             /* check for invariant format */
-            string GoogleLastSyncString = "M/d/yyyy h:mm:ss tt";
+            string datestring = "M/d/yyyy h:mm:ss tt";
             bool succeeded = false;
             try
             {
                 GoogleLastSync =
-                    DateTime.ParseExact(lines[4], GoogleLastSyncString, 
+                    DateTime.ParseExact(lines[4], datestring, 
                     CultureInfo.InvariantCulture);
                 RemindmeLastSync =
-                    DateTime.ParseExact(lines[5],GoogleLastSyncString,
+                    DateTime.ParseExact(lines[5],datestring,
                     CultureInfo.InvariantCulture);
                 succeeded = true;
             }
@@ -163,9 +163,9 @@ namespace RMGSync
                 try
                 {
                     GoogleLastSync =
-                        DateTime.ParseExact(lines[4], GoogleLastSyncString, null);
+                        DateTime.ParseExact(lines[4], datestring, null);
                     RemindmeLastSync =
-                        DateTime.ParseExact(lines[5], GoogleLastSyncString, null);
+                        DateTime.ParseExact(lines[5], datestring, null);
                     succeeded = true;
                 }
                 catch (FormatException)

@@ -822,12 +822,12 @@ namespace RMGSync
             try
             {
                 // Every path lives under the current user's roaming AppData folder.
-                string appLocalAppData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
-                Program.RMGSyncFile = appLocalAppData;
-                Program.RMGSyncFile2 = appLocalAppData;
-                Program.RMGSyncMap = appLocalAppData;
-                Program.RMGSyncLog = appLocalAppData;
-                Program.RMGSyncAppendLog = appLocalAppData;
+                string appData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+                Program.RMGSyncFile = appData;
+                Program.RMGSyncFile2 = appData;
+                Program.RMGSyncMap = appData;
+                Program.RMGSyncLog = appData;
+                Program.RMGSyncAppendLog = appData;
 
                 // Command file written by the launching program; RMGsync2.txt is built here as
                 // well.
