@@ -213,10 +213,7 @@ namespace RMGSync
         {
             if (!String.IsNullOrEmpty(a) && !String.IsNullOrEmpty(b))
             {
-                string a1 = a, b1 = b;
-                a1 = a1.Replace("\r\n", "\n");
-                b1 = b1.Replace("\r\n", "\n");
-                return (a1 == b1);
+                return a.Replace("\r\n", "\n") == b.Replace("\r\n", "\n");
             }
             else
             {
